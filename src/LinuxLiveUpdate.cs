@@ -25,7 +25,7 @@ public static class LinuxLiveUpdate
             var shellScript = Path.Combine(packageFolder, "torrelio-package.sh");
             File.Delete(shellScript);
             
-            using var gpgVerifyProc = Process.Start("gpg", $"--no-default-keyring -f {QuoteArgument(GPG_KEY)} --output {QuoteArgument(shellScript)} --decrypt {QuoteArgument(signedShellScript)}");
+            using var gpgVerifyProc = Process.Start("gpg", $"--no-default-keyring --keyring {QuoteArgument(GPG_KEY)} --output {QuoteArgument(shellScript)} --decrypt {QuoteArgument(signedShellScript)}");
             gpgVerifyProc.WaitForExit();
             if (gpgVerifyProc.ExitCode != 0)
             {
