@@ -30,7 +30,7 @@ public class LiveUpdateUtilsTests : IDisposable
         return zip;
     }
 
-    private string Install(LiveUpdateUtils updater, string version, bool withInstaller = true)
+    private string Download(LiveUpdateUtils updater, string version, bool withInstaller = true)
     {
         var downloadPath = updater.GetLiveUpdateDownloadPath("app", version);
         Directory.CreateDirectory(Path.GetDirectoryName(downloadPath)!);
@@ -46,7 +46,7 @@ public class LiveUpdateUtilsTests : IDisposable
         var oldDownload = Path.Combine(_work, "LiveUpdateDownloads", "app-1.1.0.zip");
         Directory.CreateDirectory(Path.GetDirectoryName(oldDownload)!);
         File.WriteAllText(oldDownload, "old");
-        var downloadPath = Install(updater, "1.2.0");
+        var downloadPath = Download(updater, "1.2.0");
 
         Assert.True(updater.Execute(downloadPath, out var error), error);
 
@@ -60,7 +60,7 @@ public class LiveUpdateUtilsTests : IDisposable
     {
         var updater = NewUpdater();
 
-        Assert.False(updater.Execute(Install(updater, "1.2.0", withInstaller: false), out var error));
+        Assert.False(updater.Execute(Download(updater, "1.2.0", withInstaller: false), out var error));
 
         Assert.Contains("No .sh file found", error);
         Assert.Contains("folders were cleaned", error);
@@ -72,11 +72,11 @@ public class LiveUpdateUtilsTests : IDisposable
     public void NextStartConfirmsTheRecordedVersionOnce()
     {
         var updater = NewUpdater();
-        Assert.True(updater.Execute(Install(updater, "1.2.0"), out _));
+        Assert.True(updater.Execute(Download(updater, "1.2.0"), out _));
         Assert.True(updater.IsLiveUpdateSuccessfull("1.2.0"));
         Assert.False(updater.IsLiveUpdateSuccessfull("1.2.0"));
 
-        Assert.True(updater.Execute(Install(updater, "1.3.0"), out _));
+        Assert.True(updater.Execute(Download(updater, "1.3.0"), out _));
         var failure = Assert.Throws<LiveUpdateFailedException>(() => updater.IsLiveUpdateSuccessfull("1.2.0"));
         Assert.Contains("from 1.3.0 to 1.2.0", failure.Message);
         Assert.False(File.Exists(InfoFile));
@@ -87,9 +87,9 @@ public class LiveUpdateUtilsTests : IDisposable
     {
         var updater = NewUpdater();
         var calls = new List<string>();
-        Assert.True(updater.Execute(Install(updater, "1.2.0"), out _));
+        Assert.True(updater.Execute(Download(updater, "1.2.0"), out _));
         updater.IsLiveUpdateSuccessfull("1.2.0", () => calls.Add("success"), calls.Add);
-        Assert.True(updater.Execute(Install(updater, "1.3.0"), out _));
+        Assert.True(updater.Execute(Download(updater, "1.3.0"), out _));
         updater.IsLiveUpdateSuccessfull("1.2.0", () => calls.Add("success"), calls.Add);
 
         Assert.Equal(2, calls.Count);
@@ -102,7 +102,7 @@ public class LiveUpdateUtilsTests : IDisposable
     public void CleanUpRemovesExtractedFilesDownloadsAndUpdateInfo()
     {
         var updater = NewUpdater();
-        Assert.True(updater.Execute(Install(updater, "1.2.0"), out _));
+        Assert.True(updater.Execute(Download(updater, "1.2.0"), out _));
 
         updater.ClearOldExtractedFiles();
         updater.CleaFolder(updater.DownloadPath);
