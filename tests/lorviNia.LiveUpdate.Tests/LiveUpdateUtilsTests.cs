@@ -43,10 +43,9 @@ public class LiveUpdateUtilsTests : IDisposable
     {
         var updater = NewUpdater();
         updater.AddInstallArgs("/norestart");
-        var oldDownload = Path.Combine(_work, "LiveUpdateDownloads", "app-1.1.0.zip");
-        Directory.CreateDirectory(Path.GetDirectoryName(oldDownload)!);
-        File.WriteAllText(oldDownload, "old");
         var downloadPath = Download(updater, "1.2.0");
+        var oldDownload = Path.Combine(Path.GetDirectoryName(downloadPath)!, "app-1.1.0.zip");
+        File.WriteAllText(oldDownload, "old");
 
         Assert.True(updater.Execute(downloadPath, out var error), error);
 
