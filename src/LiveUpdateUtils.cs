@@ -194,6 +194,7 @@ public class LiveUpdateUtils(string workFolder)
             return false;
         }
 
+        proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
         proc.Close();
 

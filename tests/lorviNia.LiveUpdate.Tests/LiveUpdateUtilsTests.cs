@@ -12,15 +12,15 @@ public class LiveUpdateUtilsTests : IDisposable
 
     private LiveUpdateUtils NewUpdater() => new(_work) { InstallerExtension = ".sh" };
 
-    /// <summary>A zip holding, when asked, an executable installer that records its arguments.</summary>
-    private string MakeZip(bool withInstaller)
+    /// <summary>A zip holding, when asked, an executable installer that records its arguments and prints outputLines lines.</summary>
+    private string MakeZip(bool withInstaller, int outputLines)
     {
         var content = Directory.CreateTempSubdirectory("liveupdate-zip-").FullName;
         File.WriteAllText(Path.Combine(content, "readme.txt"), "update");
         if (withInstaller)
         {
             var installer = Path.Combine(content, "setup.sh");
-            File.WriteAllText(installer, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{ArgsFile}'\n");
+            File.WriteAllText(installer, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{ArgsFile}'\nseq {outputLines}\n");
             File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
@@ -30,24 +30,27 @@ public class LiveUpdateUtilsTests : IDisposable
         return zip;
     }
 
-    private string Download(LiveUpdateUtils updater, string version, bool withInstaller = true)
+    private string Download(LiveUpdateUtils updater, string version, bool withInstaller = true, int outputLines = 0)
     {
         var downloadPath = updater.GetLiveUpdateDownloadPath("app", version);
         Directory.CreateDirectory(Path.GetDirectoryName(downloadPath)!);
-        File.Copy(MakeZip(withInstaller), downloadPath);
+        File.Copy(MakeZip(withInstaller, outputLines), downloadPath);
         return downloadPath;
     }
 
     [Fact]
-    public void ExecuteRunsTheInstallerAndRecordsTheVersion()
+    public async Task ExecuteRunsTheInstallerAndRecordsTheVersion()
     {
         var updater = NewUpdater();
         updater.AddInstallArgs("/norestart");
-        var downloadPath = Download(updater, "1.2.0");
+        // The installer prints more than a pipe holds.
+        var downloadPath = Download(updater, "1.2.0", outputLines: 100000);
         var oldDownload = Path.Combine(Path.GetDirectoryName(downloadPath)!, "app-1.1.0.zip");
         File.WriteAllText(oldDownload, "old");
 
-        Assert.True(updater.Execute(downloadPath, out var error), error);
+        string? error = null;
+        var execute = Task.Run(() => updater.Execute(downloadPath, out error));
+        Assert.True(await execute.WaitAsync(TimeSpan.FromSeconds(30)), error);
 
         Assert.Equal(["/norestart", "/quiet"], File.ReadAllLines(ArgsFile).Order());
         Assert.Equal("1.2.0", File.ReadAllText(InfoFile));
