@@ -83,11 +83,13 @@ public static class SystemdHelper
 
     private static void WaitForUnitExit(string unitName)
     {
-        for (var i = 0; i < 10; i++)
+        while (true)
         {
-            using var proc = Process.Start(SYSTEMCTL, "is-active --quiet " + QuoteArgument(unitName));
+            var processStartInfo = new ProcessStartInfo(SYSTEMCTL, "show " + QuoteArgument(unitName) + " -p SubState") { RedirectStandardOutput = true };
+            using var proc = Process.Start(processStartInfo);
+            var output = proc.StandardOutput.ReadLine();
             proc.WaitForExit();
-            if (proc.ExitCode != 0)
+            if (proc.ExitCode != 0 || output != "SubState=running")
             {
                 break;
             }

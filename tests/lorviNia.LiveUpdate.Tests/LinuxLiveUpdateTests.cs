@@ -111,7 +111,7 @@ public class LinuxLiveUpdateTests : IDisposable
         Assert.Contains("invalid signature", Assert.Throws<Exception>(() => LinuxLiveUpdate.Update(Configuration([]), _package)).Message);
         Assert.False(File.Exists(Output));
 
-        SignScript(_trustedSigner, "exit 3");
+        SignScript(_trustedSigner, "sleep 11\nexit 3");
         Assert.Contains("Update script failed. Error code: 3", Assert.Throws<Exception>(() => LinuxLiveUpdate.Update(Configuration([]), _package)).Message);
     }
 
