@@ -23,7 +23,9 @@ public static class SystemdHelper
         updateProc.WaitForExit();
         if (updateProc.ExitCode != 0)
         {
-            throw new Exception($"Error calling systemd-run while updating. Exit code: {updateProc.ExitCode}");
+            var exitCode = updateProc.ExitCode;
+            updateProc.Dispose();
+            throw new Exception($"Error calling systemd-run while updating. Exit code: {exitCode}");
         }
 
         return updateProc;
