@@ -49,9 +49,13 @@ public class WindowsSignatureValidator : ISignatureValidator
         var verifyTrustResult = WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, pData);
         var result = ParseVerifyTrustResult(verifyTrustResult, out errorMessage);
 
+        data = pData.ToStructure<WINTRUST_DATA>();
+        Marshal.FreeHGlobal(pData);
         data.dwStateAction = WTD_STATEACTION.WTD_STATEACTION_CLOSE;
         pData = data.MarshalToPtr(Marshal.AllocHGlobal, out _);
         WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, pData);
+        Marshal.FreeHGlobal(pData);
+        fileInfo.pcwszFilePath.Free();
         return result;
     }
 
